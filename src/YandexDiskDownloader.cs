@@ -28,7 +28,7 @@ namespace YandexDiskDownloader
                 }
                 else
                 {
-                    string downloadUrl = "https://getfile.dokpub.com/yandex/get/" + url;
+                    string downloadUrl = (Environment.GetEnvironmentVariable("DOKPUB_URL") ?? "https://getfile.dokpub.com/yandex/get/") + url;
 
                     using (HttpResponseMessage response = await _httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
                     {
@@ -108,7 +108,7 @@ namespace YandexDiskDownloader
         {
             try
             {
-                ZipFile.ExtractToDirectory(archivePath, extractPath);
+                ZipFile.ExtractToDirectory(archivePath, extractPath, true);
 
                 Console.ForegroundColor = ConsoleColor.Magenta;
                 Console.WriteLine("Архив успешно распакован во временную папку: " + extractPath);
