@@ -17,6 +17,7 @@ namespace YandexDiskDownloader
 
         public async Task DownloadFolderOrArchiveAsync(string url, string savePath)
         {
+            bool downloading = false;
             try
             {
                 string tempExtractPath = Path.Combine(Path.GetTempPath(), "TempbepInExPath");
@@ -43,6 +44,7 @@ namespace YandexDiskDownloader
                         using (var contentStream = await response.Content.ReadAsStreamAsync())
                         using (var fileStream = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
                         {
+                            downloading = true;
                             byte[] buffer = new byte[8192];
                             long totalBytesRead = 0;
                             DateTime startTime = DateTime.Now;
@@ -74,6 +76,7 @@ namespace YandexDiskDownloader
                             Console.ForegroundColor = ConsoleColor.Magenta;
                             Console.ResetColor();
                         }
+                        downloading = false;
                     }
                 }
 
@@ -100,6 +103,10 @@ namespace YandexDiskDownloader
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine("\nОшибка: " + ex.Message);
                 Console.ResetColor();
+                if (downloading)
+                {
+                    File.Delete(savePath);
+                }
                 throw;
             }
         }

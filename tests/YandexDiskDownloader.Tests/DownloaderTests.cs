@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Dokpub;
 using Xunit;
@@ -109,6 +110,24 @@ namespace YandexDiskDownloader.Tests
         public async Task Errors_AreRethrown()
         {
             await Assert.ThrowsAsync<HttpRequestException>(Run);
+
+            var broken = new TcpListener(IPAddress.Loopback, 0);
+            broken.Start();
+            Environment.SetEnvironmentVariable("DOKPUB_URL", $"http://127.0.0.1:{((IPEndPoint)broken.LocalEndpoint).Port}/yandex/get/");
+            Task serve = Task.Run(() =>
+            {
+                using (TcpClient client = broken.AcceptTcpClient())
+                using (NetworkStream stream = client.GetStream())
+                {
+                    stream.Read(new byte[4096], 0, 4096);
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\npartial");
+                    stream.Write(head, 0, head.Length);
+                }
+            });
+            await Assert.ThrowsAnyAsync<IOException>(Run);
+            await serve;
+            broken.Stop();
+            Assert.False(File.Exists(_savePath));
 
             File.WriteAllText(_savePath, "not a zip");
             await Assert.ThrowsAsync<InvalidDataException>(Run);
