@@ -73,7 +73,6 @@ namespace YandexDiskDownloader
 
                             Console.ForegroundColor = ConsoleColor.Magenta;
                             Console.WriteLine($"Затраченное время: {totalTime.TotalSeconds:F2} сек");
-                            Console.ForegroundColor = ConsoleColor.Magenta;
                             Console.ResetColor();
                         }
                         downloading = false;
