@@ -81,7 +81,7 @@ namespace YandexDiskDownloader
 
                 ExtractArchive(savePath, tempExtractPath);
 
-                string bepInExPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "");
+                string bepInExPath = AppDomain.CurrentDomain.BaseDirectory;
                 if (!Directory.Exists(bepInExPath))
                 {
                     Directory.CreateDirectory(bepInExPath);
